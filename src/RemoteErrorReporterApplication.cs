@@ -78,7 +78,7 @@ namespace Exocortex.RemoteErrorReporter
 
         private static SmtpClient CreateClient()
         {
-            SmtpClient smtpClient = new SmtpClient("smtp.gmail.com");
+            SmtpClient smtpClient = new SmtpClient(Environment.GetEnvironmentVariable("RER_SMTP_HOST") ?? "smtp.gmail.com");
             smtpClient.EnableSsl = true;
             // Port 587 with EnableSsl uses STARTTLS on a plain connection, not implicit TLS.
             smtpClient.Port = 587;
